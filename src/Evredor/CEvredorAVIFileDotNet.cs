@@ -1,0 +1,86 @@
+using System;
+using System.Runtime.InteropServices;
+namespace Evredor;
+public class CEvredorAVIFileDotNet : global::System.IDisposable
+{
+    private unsafe CEvredorAVIFile* evredorAVIFile;
+    /// <summary>
+    /// Allocates 296 bytes, then constructs the native file object in that memory.
+    /// </summary>
+    public unsafe CEvredorAVIFileDotNet()
+    {
+        var memory = (CEvredorAVIFile*)Module1.@new(296ul);
+        CEvredorAVIFile* aviFile;
+        try
+        {
+            // A null allocation leaves the wrapper holding null, and Open, Append and Close then
+            // pass null to native code.
+            aviFile = memory != null ? Module1.ConstructAviFile(memory) : null;
+        }
+        catch
+        {
+            // If construction throws, the raw memory is freed here, because no object exists yet
+            // to destruct.
+            Module1.delete((void*)memory, 296ul);
+            throw;
+        }
+        evredorAVIFile = aviFile;
+        global::System.GC.KeepAlive(this);
+    }
+    /// <summary>
+    /// Runs the destructor and then frees the memory, with the same 296-byte size used to allocate
+    /// it. The field is not cleared, so a second call acts on the same pointer again.
+    /// </summary>
+    private unsafe void ReleaseNative()
+    {
+        var pthis = evredorAVIFile;
+        if (pthis is not null)
+        {
+            Module1.DestructAviFile(pthis);
+            Module1.delete((void*)pthis, 296ul);
+        }
+        global::System.GC.KeepAlive(this);
+    }
+    public unsafe IntPtr DataPtr
+    {
+        get
+        {
+            var dataPtr = (IntPtr)(void*)evredorAVIFile;
+            global::System.GC.KeepAlive(this);
+            return dataPtr;
+        }
+    }
+    public unsafe EvredorErrorsDotNet Open()
+    {
+        var r1 = Module1.OpenAviFile(evredorAVIFile);
+        global::System.GC.KeepAlive(this);
+        return (EvredorErrorsDotNet)r1;
+    }
+    /// <summary>
+    /// Takes the frame's native pointer, so the frame must stay undisposed for the whole call.
+    /// </summary>
+    public unsafe EvredorErrorsDotNet Append(CEvredorFrameDotNet frame)
+    {
+        var pframe = (CEvredorFrame*)(void*)frame.NativeFrame;
+        var r1 = Module1.AppendAviFrame(evredorAVIFile, pframe);
+        global::System.GC.KeepAlive(this);
+        return (EvredorErrorsDotNet)r1;
+    }
+    public unsafe EvredorErrorsDotNet Close()
+    {
+        var r1 = Module1.CloseAviFile(evredorAVIFile);
+        global::System.GC.KeepAlive(this);
+        return (EvredorErrorsDotNet)r1;
+    }
+    protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool disposing)
+    {
+        if (disposing)
+            ReleaseNative();
+    }
+    public void Dispose()
+    {
+        Dispose(true);
+        GC.SuppressFinalize(this);
+        global::System.GC.KeepAlive(this);
+    }
+}

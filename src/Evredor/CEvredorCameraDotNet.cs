@@ -1,0 +1,187 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Threading;
+namespace Evredor;
+public class CEvredorCameraDotNet : global::System.IDisposable
+{
+    public delegate void CallbackFrameReceived(CEvredorCameraDotNet camera, CEvredorFrameDotNet frame);
+    private unsafe CEvredorCamera* evredorCamera;
+    private CallbackFrameReceived frameReceivedCallback;
+    private Thread threadStream;
+    private int streamThreadOn;
+    /// <summary>
+    /// Allocates 192 bytes, then constructs the native camera in that memory.
+    /// </summary>
+    public unsafe CEvredorCameraDotNet()
+    {
+        var memory = (CEvredorCamera*)Module1.@new(192ul);
+        CEvredorCamera* camera;
+        try
+        {
+            camera = memory != null ? Module1.ConstructCamera(memory) : null;
+        }
+        catch
+        {
+            // Frees the raw block if the constructor throws, so a failed construction does not
+            // leak memory.
+            Module1.delete((void*)memory, 192ul);
+            throw;
+        }
+        evredorCamera = camera;
+        global::System.GC.KeepAlive(this);
+    }
+    /// <summary>
+    /// The camera is closed before it is destructed, so disposing without calling Close first still
+    /// shuts the device down.
+    /// </summary>
+    private unsafe void ReleaseNative()
+    {
+        CEvredorCamera* pthis;
+        pthis = evredorCamera;
+        if (pthis is not null)
+        {
+            Module1.CloseCamera(pthis);
+            // The field is read again after CloseCamera before the destructor and the 192-byte
+            // free.
+            pthis = evredorCamera;
+            if (pthis is not null)
+            {
+                Module1.DestructCamera(pthis);
+                Module1.delete((void*)pthis, 192ul);
+            }
+        }
+        global::System.GC.KeepAlive(this);
+    }
+    public static unsafe string GetSDKVersion()
+    {
+        // Reads a null-terminated native string into a managed copy.
+        return new((sbyte*)Module1.GetSdkVersionString());
+    }
+    public unsafe void Close()
+    {
+        Module1.CloseCamera(evredorCamera);
+        global::System.GC.KeepAlive(this);
+    }
+    /// <summary>
+    /// Does nothing unless a callback was set. It signals the loop to stop and waits up to 2000 ms;
+    /// after a timeout the thread may still be running while the fields are cleared.
+    /// </summary>
+    public void StopStreamCallback()
+    {
+        if (frameReceivedCallback != null)
+        {
+            streamThreadOn = 0;
+            threadStream.Join(2000);
+            frameReceivedCallback = null;
+            threadStream = null;
+        }
+    }
+    public unsafe void CloseStream()
+    {
+        Module1.CloseCameraStream(evredorCamera);
+        global::System.GC.KeepAlive(this);
+    }
+    /// <summary>
+    /// bufferType decides how the native buffer is attached to the frame; DEFAULT is 0 and
+    /// ZERO_COPY is 1.
+    /// </summary>
+    public unsafe EvredorErrorsDotNet AllocateFrameBuffer(CEvredorFrameDotNet frame, CEvredorFrameDotNet.EFRAME_BUFFER_TYPE bufferType)
+    {
+        var pframe = (CEvredorFrame*)(void*)frame.NativeFrame;
+        var r1 = Module1.AllocateCameraFrameBuffer(evredorCamera, pframe, (int)bufferType);
+        global::System.GC.KeepAlive(this);
+        return (EvredorErrorsDotNet)r1;
+    }
+    public unsafe EvredorErrorsDotNet QueueFrameBuffer(CEvredorFrameDotNet frame)
+    {
+        var pframe = (CEvredorFrame*)(void*)frame.NativeFrame;
+        var r1 = Module1.QueueCameraFrameBuffer(evredorCamera, pframe);
+        global::System.GC.KeepAlive(this);
+        return (EvredorErrorsDotNet)r1;
+    }
+    public unsafe EvredorErrorsDotNet ReleaseFrameBuffer(CEvredorFrameDotNet frame)
+    {
+        var pframe = (CEvredorFrame*)(void*)frame.NativeFrame;
+        var r1 = Module1.ReleaseCameraFrameBuffer(evredorCamera, pframe);
+        global::System.GC.KeepAlive(this);
+        return (EvredorErrorsDotNet)r1;
+    }
+    /// <summary>
+    /// timeout goes straight to the native wait; the result is an SDK error code.
+    /// </summary>
+    public unsafe EvredorErrorsDotNet WaitforFrame(CEvredorFrameDotNet frame, int timeout)
+    {
+        var pframe = (CEvredorFrame*)(void*)frame.NativeFrame;
+        var r1 = Module1.WaitCameraFrame(evredorCamera, pframe, timeout);
+        global::System.GC.KeepAlive(this);
+        return (EvredorErrorsDotNet)r1;
+    }
+    /// <summary>
+    /// The AVI methods forward to the file object; the camera takes no part beyond staying
+    /// reachable.
+    /// </summary>
+    public EvredorErrorsDotNet AVIOpen(CEvredorAVIFileDotNet aviFile)
+    {
+        var r1 = aviFile.Open();
+        global::System.GC.KeepAlive(this);
+        return r1;
+    }
+    public EvredorErrorsDotNet AVIAppend(CEvredorAVIFileDotNet aviFile, CEvredorFrameDotNet frame)
+    {
+        var r1 = aviFile.Append(frame);
+        global::System.GC.KeepAlive(this);
+        return r1;
+    }
+    public EvredorErrorsDotNet AVIClose(CEvredorAVIFileDotNet aviFile)
+    {
+        var r1 = aviFile.Close();
+        global::System.GC.KeepAlive(this);
+        return r1;
+    }
+    public unsafe ulong DroppedFrameCount
+    {
+        get
+        {
+            var r1 = Module1.GetDroppedFrameCount(evredorCamera);
+            global::System.GC.KeepAlive(this);
+            return r1;
+        }
+    }
+    /// <summary>
+    /// Sets the run flag itself, so a stop issued before the thread starts is overwritten. It waits
+    /// in 100 ms slices so a stop request is seen within about one wait.
+    /// </summary>
+    public void StreamingThreadProc(object obj)
+    {
+        streamThreadOn = 1;
+        // One frame object is reused for every callback, so a callback must copy any data it keeps
+        // beyond its own return.
+        var frameTemp = new CEvredorFrameDotNet();
+        if (streamThreadOn != 0)
+        {
+            do
+            {
+                if (WaitforFrame(frameTemp, 100) == EvredorErrorsDotNet.EVT_SUCCESS)
+                    frameReceivedCallback(this, frameTemp);
+            } while (streamThreadOn != 0);
+        }
+    }
+    public unsafe string GetGenICamXml()
+    {
+        // Decodes the returned pointer as ANSI text into a managed string.
+        var r1 = Marshal.PtrToStringAnsi((IntPtr)(void*)Module1.GetCameraGenICamXml(evredorCamera));
+        global::System.GC.KeepAlive(this);
+        return r1;
+    }
+    protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool disposing)
+    {
+        if (disposing)
+            ReleaseNative();
+    }
+    public void Dispose()
+    {
+        Dispose(true);
+        GC.SuppressFinalize(this);
+        global::System.GC.KeepAlive(this);
+    }
+}

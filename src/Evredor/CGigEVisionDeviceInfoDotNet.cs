@@ -1,0 +1,90 @@
+using System;
+using System.Runtime.InteropServices;
+namespace Evredor;
+public class CGigEVisionDeviceInfoDotNet : global::System.IDisposable
+{
+    #pragma warning disable 649 
+    private ushort specVersionMajor;
+    private ushort specVersionMinor;
+    private uint deviceMode;
+    private string macAddress;
+    private uint ipConfigOptions;
+    private uint ipConfigCurrent;
+    private string currentIp;
+    private string currentSubnetMask;
+    private string defaultGateway;
+    private string manufacturerName;
+    private string modelName;
+    private string deviceVersion;
+    private string manufacturerSpecifiedInfo;
+    private string serialNumber;
+    private string userDefinedName;
+    #pragma warning restore 649
+    private unsafe GigEVisionDeviceInfo* deviceInfoNative;
+    private unsafe void ReleaseNative()
+    {
+        // Frees the native block; nothing here allocates it, so it may be null.
+        Module1.delete((void*)deviceInfoNative);
+        global::System.GC.KeepAlive(this);
+    }
+    public ushort SpecVersionMajor => specVersionMajor;
+    public ushort SpecVersionMinor => specVersionMinor;
+    public uint DeviceMode => deviceMode;
+    public string MacAddress => macAddress;
+    public uint IpConfigOptions => ipConfigOptions;
+    public uint IpConfigCurrent => ipConfigCurrent;
+    /// <summary>
+    /// Bit 0 of ipConfigOptions means support. For example, options 0b01 gives true.
+    /// </summary>
+    public bool IsPersistentIpSupported
+    {
+        [return: MarshalAs(UnmanagedType.U1)]
+        get => (ipConfigOptions & 1) != 0;
+    }
+    /// <summary>
+    /// Bit 0 of ipConfigCurrent means persistent IP is in use.
+    /// </summary>
+    public bool IsPersistentIpActivated
+    {
+        [return: MarshalAs(UnmanagedType.U1)]
+        get => (ipConfigCurrent & 1) != 0;
+    }
+    public bool IsDHCPActivated
+    {
+        [return: MarshalAs(UnmanagedType.U1)]
+        get
+        {
+            // Bit 1 of ipConfigCurrent is the DHCP flag. For example, current 0b10 gives true and
+            // 0b01 gives false.
+            var dhcpBit = (byte)((ipConfigCurrent >> 1) & 1) != 0;
+            return dhcpBit;
+        }
+    }
+    public string CurrentIp => currentIp;
+    public string CurrentSubnetMask => currentSubnetMask;
+    public string DefaultGateway => defaultGateway;
+    public string ManufacturerName => manufacturerName;
+    public string ModelName => modelName;
+    public string DeviceVersion => deviceVersion;
+    public string ManufacturerSpecifiedInfo => manufacturerSpecifiedInfo;
+    public string SerialNumber => serialNumber;
+    public string UserDefinedName => userDefinedName;
+    /// <summary>
+    /// Returns the raw pointer; it becomes dangling after Dispose.
+    /// </summary>
+    public unsafe GigEVisionDeviceInfo* GetDeviceInfoNative()
+    {
+        return deviceInfoNative;
+    }
+    protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool disposing)
+    {
+        if (disposing)
+            ReleaseNative();
+    }
+    public void Dispose()
+    {
+        Dispose(true);
+        GC.SuppressFinalize(this);
+        global::System.GC.KeepAlive(this);
+    }
+}
