@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
 namespace Evredor;
@@ -57,10 +58,37 @@ public class CEvredorCameraDotNet : global::System.IDisposable
         // Reads a null-terminated native string into a managed copy.
         return new((sbyte*)Module1.GetSdkVersionString());
     }
+    /// <summary>
+    /// Adds one device information object a device; each owns a copy of its native block.
+    /// </summary>
+    public static unsafe EvredorErrorsDotNet ListDevices(List<CGigEVisionDeviceInfoDotNet> deviceInfoList)
+    {
+        uint count = 0;
+        var r1 = Module1.ListDevices(null, 0u, &count);
+        var list = (GigEVisionDeviceInfo*)Module1.@new(1720ul * count);
+        if (r1 == 0)
+            r1 = Module1.ListDevices(list, count, &count);
+        for (uint i = 0; r1 == 0 && i < count; i++)
+            deviceInfoList.Add(new CGigEVisionDeviceInfoDotNet(list + i));
+        Module1.delete((void*)list);
+        return (EvredorErrorsDotNet)r1;
+    }
+    public unsafe EvredorErrorsDotNet Open(CGigEVisionDeviceInfoDotNet deviceInfo)
+    {
+        var r1 = Module1.OpenCamera(evredorCamera, deviceInfo.GetDeviceInfoNative());
+        global::System.GC.KeepAlive(this);
+        return (EvredorErrorsDotNet)r1;
+    }
     public unsafe void Close()
     {
         Module1.CloseCamera(evredorCamera);
         global::System.GC.KeepAlive(this);
+    }
+    public void StartStreamCallback(CallbackFrameReceived callback)
+    {
+        frameReceivedCallback = callback;
+        threadStream = new Thread(StreamingThreadProc);
+        threadStream.Start();
     }
     /// <summary>
     /// Does nothing unless a callback was set. It signals the loop to stop and waits up to 2000 ms;
@@ -75,6 +103,12 @@ public class CEvredorCameraDotNet : global::System.IDisposable
             frameReceivedCallback = null;
             threadStream = null;
         }
+    }
+    public unsafe EvredorErrorsDotNet OpenStream()
+    {
+        var r1 = Module1.OpenCameraStream(evredorCamera);
+        global::System.GC.KeepAlive(this);
+        return (EvredorErrorsDotNet)r1;
     }
     public unsafe void CloseStream()
     {
@@ -172,6 +206,12 @@ public class CEvredorCameraDotNet : global::System.IDisposable
         var r1 = Marshal.PtrToStringAnsi((IntPtr)(void*)Module1.GetCameraGenICamXml(evredorCamera));
         global::System.GC.KeepAlive(this);
         return r1;
+    }
+    public unsafe EvredorErrorsDotNet GetParamAttribute(string name, EvtParamAttributeDotNet attribute)
+    {
+        var r1 = Module1.GetCameraParamAttribute(evredorCamera, name, (EvtParamAttribute*)(void*)attribute.DataPtr);
+        global::System.GC.KeepAlive(this);
+        return (EvredorErrorsDotNet)r1;
     }
     protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool disposing)
     {

@@ -8,6 +8,35 @@ public partial class CEvredorFrameDotNet : global::System.IDisposable
     /// wrappers.
     /// </summary>
     private unsafe CEvredorFrame* evredorFrame;
+    /// <summary>
+    /// Allocates 56 bytes, then constructs the native frame, without a buffer, in that memory.
+    /// </summary>
+    public unsafe CEvredorFrameDotNet()
+    {
+        var memory = (CEvredorFrame*)Module1.@new(56ul);
+        CEvredorFrame* frame;
+        try
+        {
+            frame = memory != null ? Module1.ConstructFrame(memory) : null;
+        }
+        catch
+        {
+            Module1.delete((void*)memory, 56ul);
+            throw;
+        }
+        evredorFrame = frame;
+        global::System.GC.KeepAlive(this);
+    }
+    private unsafe void ReleaseNative()
+    {
+        var pthis = evredorFrame;
+        if (pthis is not null)
+        {
+            Module1.DestructFrame(pthis);
+            Module1.delete((void*)pthis, 56ul);
+        }
+        global::System.GC.KeepAlive(this);
+    }
     
     public unsafe IntPtr NativeFrame
     {

@@ -21,9 +21,38 @@ public class CGigEVisionDeviceInfoDotNet : global::System.IDisposable
     private string userDefinedName;
     #pragma warning restore 649
     private unsafe GigEVisionDeviceInfo* deviceInfoNative;
+    public CGigEVisionDeviceInfoDotNet()
+    {
+    }
+    /// <summary>
+    /// Copies a listed device's 1720-byte block into a block of its own and reads the fields from it.
+    /// </summary>
+    internal unsafe CGigEVisionDeviceInfoDotNet(GigEVisionDeviceInfo* source)
+    {
+        deviceInfoNative = (GigEVisionDeviceInfo*)Module1.@new(1720ul);
+        *deviceInfoNative = *source;
+        var p = (byte*)deviceInfoNative;
+        specVersionMajor = *(ushort*)p;
+        specVersionMinor = *(ushort*)(p + 2);
+        deviceMode = *(uint*)(p + 4);
+        ipConfigOptions = *(uint*)(p + 8);
+        ipConfigCurrent = *(uint*)(p + 12);
+        // Ten null-terminated char[128] strings follow from offset 16.
+        string Text(int i) => new((sbyte*)p + 16 + 128 * i);
+        macAddress = Text(0);
+        currentIp = Text(1);
+        currentSubnetMask = Text(2);
+        defaultGateway = Text(3);
+        manufacturerName = Text(4);
+        modelName = Text(5);
+        deviceVersion = Text(6);
+        manufacturerSpecifiedInfo = Text(7);
+        serialNumber = Text(8);
+        userDefinedName = Text(9);
+    }
     private unsafe void ReleaseNative()
     {
-        // Frees the native block; nothing here allocates it, so it may be null.
+        // Frees the native block; it is null unless the device came from ListDevices.
         Module1.delete((void*)deviceInfoNative);
         global::System.GC.KeepAlive(this);
     }
