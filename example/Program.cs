@@ -11,7 +11,7 @@ Console.WriteLine($"SDK version: {CEvredorCameraDotNet.GetSDKVersion()}");
 var devices = new List<CGigEVisionDeviceInfoDotNet>();
 Console.WriteLine($"ListDevices: {CEvredorCameraDotNet.ListDevices(devices)}");
 foreach (var d in devices)
-    Console.WriteLine($"  {d.SerialNumber} {d.ModelName} {d.CurrentIp} persistent IP: {d.IsPersistentIpSupported}/{d.IsPersistentIpActivated} DHCP: {d.IsDHCPActivated}");
+    Console.WriteLine($"  {d.SerialNumber} {d.ModelName} {d.CurrentIp} persistent IP supported/activated: {d.IsPersistentIpSupported}/{d.IsPersistentIpActivated}, DHCP: {d.IsDHCPActivated}");
 using var camera = new CEvredorCameraDotNet();
 Console.WriteLine($"Open the colour camera: {camera.Open(devices[1])}");
 using var attribute = new EvtParamAttributeDotNet();
