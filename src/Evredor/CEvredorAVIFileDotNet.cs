@@ -29,7 +29,7 @@ public class CEvredorAVIFileDotNet : global::System.IDisposable
     }
     /// <summary>
     /// Runs the destructor and then frees the memory, with the same 296-byte size used to allocate
-    /// it. The field is not cleared, so a second call acts on the same pointer again.
+    /// it.
     /// </summary>
     private unsafe void ReleaseNative()
     {
@@ -38,6 +38,7 @@ public class CEvredorAVIFileDotNet : global::System.IDisposable
         {
             Module1.DestructAviFile(pthis);
             Module1.delete((void*)pthis, 296ul);
+            evredorAVIFile = null;
         }
         global::System.GC.KeepAlive(this);
     }

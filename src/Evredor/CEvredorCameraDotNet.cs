@@ -9,7 +9,7 @@ public class CEvredorCameraDotNet : global::System.IDisposable
     private unsafe CEvredorCamera* evredorCamera;
     private CallbackFrameReceived frameReceivedCallback;
     private Thread threadStream;
-    private int streamThreadOn;
+    private volatile int streamThreadOn;
     /// <summary>
     /// Allocates 192 bytes, then constructs the native camera in that memory.
     /// </summary>
@@ -37,6 +37,7 @@ public class CEvredorCameraDotNet : global::System.IDisposable
     /// </summary>
     private unsafe void ReleaseNative()
     {
+        StopStreamCallback();
         CEvredorCamera* pthis;
         pthis = evredorCamera;
         if (pthis is not null)
@@ -49,6 +50,7 @@ public class CEvredorCameraDotNet : global::System.IDisposable
             {
                 Module1.DestructCamera(pthis);
                 Module1.delete((void*)pthis, 192ul);
+                evredorCamera = null;
             }
         }
         global::System.GC.KeepAlive(this);
@@ -87,6 +89,7 @@ public class CEvredorCameraDotNet : global::System.IDisposable
     public void StartStreamCallback(CallbackFrameReceived callback)
     {
         frameReceivedCallback = callback;
+        streamThreadOn = 1;
         threadStream = new Thread(StreamingThreadProc);
         threadStream.Start();
     }
@@ -182,15 +185,13 @@ public class CEvredorCameraDotNet : global::System.IDisposable
         }
     }
     /// <summary>
-    /// Sets the run flag itself, so a stop issued before the thread starts is overwritten. It waits
-    /// in 100 ms slices so a stop request is seen within about one wait.
+    /// It waits in 100 ms slices so a stop request is seen within about one wait.
     /// </summary>
     public void StreamingThreadProc(object obj)
     {
-        streamThreadOn = 1;
         // One frame object is reused for every callback, so a callback must copy any data it keeps
         // beyond its own return.
-        var frameTemp = new CEvredorFrameDotNet();
+        using var frameTemp = new CEvredorFrameDotNet();
         if (streamThreadOn != 0)
         {
             do

@@ -34,6 +34,7 @@ public partial class CEvredorFrameDotNet : global::System.IDisposable
         {
             Module1.DestructFrame(pthis);
             Module1.delete((void*)pthis, 56ul);
+            evredorFrame = null;
         }
         global::System.GC.KeepAlive(this);
     }

@@ -54,6 +54,7 @@ public class CGigEVisionDeviceInfoDotNet : global::System.IDisposable
     {
         // Frees the native block; it is null unless the device came from ListDevices.
         Module1.delete((void*)deviceInfoNative);
+        deviceInfoNative = null;
         global::System.GC.KeepAlive(this);
     }
     public ushort SpecVersionMajor => specVersionMajor;
@@ -99,7 +100,7 @@ public class CGigEVisionDeviceInfoDotNet : global::System.IDisposable
     public string SerialNumber => serialNumber;
     public string UserDefinedName => userDefinedName;
     /// <summary>
-    /// Returns the raw pointer; it becomes dangling after Dispose.
+    /// Returns the raw pointer; it is null after Dispose.
     /// </summary>
     public unsafe GigEVisionDeviceInfo* GetDeviceInfoNative()
     {

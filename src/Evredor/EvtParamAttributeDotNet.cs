@@ -14,9 +14,9 @@ public class EvtParamAttributeDotNet : IDisposable
     }
     private unsafe void ReleaseNative()
     {
-        // Frees the block with the unsized delete. The field stays set, so a repeated Dispose
-        // frees it again.
+        // Frees the block with the unsized delete.
         Module1.delete((void*)evtParamAttribute);
+        evtParamAttribute = null;
         global::System.GC.KeepAlive(this);
     }
     /// <summary>

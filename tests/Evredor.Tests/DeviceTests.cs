@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Evredor;
 using Xunit;
@@ -9,10 +10,10 @@ public class DeviceTests
     public void SdkVersionAndLifetimes()
     {
         Assert.Equal("1.0.0 (stand-in)", CEvredorCameraDotNet.GetSDKVersion());
-        using (new CEvredorAVIFileDotNet())
-        using (new CEvredorFrameDotNet())
-        using (Sim.Open(0))
+        foreach (IDisposable native in new IDisposable[] { new CEvredorAVIFileDotNet(), new CEvredorFrameDotNet(), new EvtParamAttributeDotNet(), Sim.Open(0) })
         {
+            native.Dispose();
+            native.Dispose(); // the second frees nothing
         }
     }
 
@@ -27,6 +28,8 @@ public class DeviceTests
         Assert.Equal((true, true, false), (mono.IsPersistentIpSupported, mono.IsPersistentIpActivated, mono.IsDHCPActivated));
         Assert.Equal(("SIM00002", "EVR-C64", "127.0.10.2"), (colour.SerialNumber, colour.ModelName, colour.CurrentIp));
         Assert.Equal((false, false, true), (colour.IsPersistentIpSupported, colour.IsPersistentIpActivated, colour.IsDHCPActivated));
+        mono.Dispose();
+        mono.Dispose();
     }
 
     [Fact]

@@ -65,6 +65,7 @@ public class StreamTests
         Assert.Equal(stopped, count);
         foreach (var buffer in buffers)
             camera.ReleaseFrameBuffer(buffer);
+        camera.StartStreamCallback((c, frame) => { }); // Dispose stops it first
     }
 
     [Fact]
