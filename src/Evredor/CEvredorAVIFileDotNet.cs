@@ -1,7 +1,6 @@
 using System;
-using System.Runtime.InteropServices;
 namespace Evredor;
-public class CEvredorAVIFileDotNet : global::System.IDisposable
+public class CEvredorAVIFileDotNet : IDisposable
 {
     private unsafe CEvredorAVIFile* evredorAVIFile;
     /// <summary>
@@ -73,7 +72,7 @@ public class CEvredorAVIFileDotNet : global::System.IDisposable
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }
-    protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         if (disposing)
             ReleaseNative();

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
 namespace Evredor;
-public class CEvredorCameraDotNet : global::System.IDisposable
+public class CEvredorCameraDotNet : IDisposable
 {
     public delegate void CallbackFrameReceived(CEvredorCameraDotNet camera, CEvredorFrameDotNet frame);
     private unsafe CEvredorCamera* evredorCamera;
@@ -214,7 +214,7 @@ public class CEvredorCameraDotNet : global::System.IDisposable
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }
-    protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         if (disposing)
             ReleaseNative();

@@ -1,7 +1,6 @@
 using System;
-using System.Runtime.InteropServices;
 namespace Evredor;
-public partial class CEvredorFrameDotNet : global::System.IDisposable
+public partial class CEvredorFrameDotNet : IDisposable
 {
     /// <summary>
     /// Owned native frame; it is read through NativeFrame and handed to the camera and video-file
@@ -71,7 +70,7 @@ public partial class CEvredorFrameDotNet : global::System.IDisposable
     /// <summary>
     /// Native memory is released only on an explicit Dispose; no finalizer path frees it.
     /// </summary>
-    protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         if (disposing)
             ReleaseNative();

@@ -1,9 +1,7 @@
 using System;
-using System.Runtime.InteropServices;
 namespace Evredor;
-public class CGigEVisionDeviceInfoDotNet : global::System.IDisposable
+public class CGigEVisionDeviceInfoDotNet : IDisposable
 {
-    #pragma warning disable 649 
     private ushort specVersionMajor;
     private ushort specVersionMinor;
     private uint deviceMode;
@@ -19,7 +17,6 @@ public class CGigEVisionDeviceInfoDotNet : global::System.IDisposable
     private string manufacturerSpecifiedInfo;
     private string serialNumber;
     private string userDefinedName;
-    #pragma warning restore 649
     private unsafe GigEVisionDeviceInfo* deviceInfoNative;
     public CGigEVisionDeviceInfoDotNet()
     {
@@ -68,7 +65,6 @@ public class CGigEVisionDeviceInfoDotNet : global::System.IDisposable
     /// </summary>
     public bool IsPersistentIpSupported
     {
-        [return: MarshalAs(UnmanagedType.U1)]
         get => (ipConfigOptions & 1) != 0;
     }
     /// <summary>
@@ -76,12 +72,10 @@ public class CGigEVisionDeviceInfoDotNet : global::System.IDisposable
     /// </summary>
     public bool IsPersistentIpActivated
     {
-        [return: MarshalAs(UnmanagedType.U1)]
         get => (ipConfigCurrent & 1) != 0;
     }
     public bool IsDHCPActivated
     {
-        [return: MarshalAs(UnmanagedType.U1)]
         get
         {
             // Bit 1 of ipConfigCurrent is the DHCP flag. For example, current 0b10 gives true and
@@ -106,7 +100,7 @@ public class CGigEVisionDeviceInfoDotNet : global::System.IDisposable
     {
         return deviceInfoNative;
     }
-    protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         if (disposing)
             ReleaseNative();

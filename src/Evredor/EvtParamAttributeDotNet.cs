@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 namespace Evredor;
 public class EvtParamAttributeDotNet : IDisposable
 {
@@ -33,7 +32,7 @@ public class EvtParamAttributeDotNet : IDisposable
             return dataPtr;
         }
     }
-    protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         if (disposing)
             ReleaseNative();
