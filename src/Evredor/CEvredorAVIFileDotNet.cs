@@ -20,7 +20,7 @@ public class CEvredorAVIFileDotNet : IDisposable
         {
             // If construction throws, the raw memory is freed here, because no object exists yet
             // to destruct.
-            Module1.delete((void*)memory, 296ul);
+            Module1.delete(memory, 296ul);
             throw;
         }
         evredorAVIFile = aviFile;
@@ -36,7 +36,7 @@ public class CEvredorAVIFileDotNet : IDisposable
         if (pthis is not null)
         {
             Module1.DestructAviFile(pthis);
-            Module1.delete((void*)pthis, 296ul);
+            Module1.delete(pthis, 296ul);
             evredorAVIFile = null;
         }
         global::System.GC.KeepAlive(this);
@@ -45,7 +45,7 @@ public class CEvredorAVIFileDotNet : IDisposable
     {
         get
         {
-            var dataPtr = (IntPtr)(void*)evredorAVIFile;
+            var dataPtr = (IntPtr)evredorAVIFile;
             global::System.GC.KeepAlive(this);
             return dataPtr;
         }
@@ -61,8 +61,7 @@ public class CEvredorAVIFileDotNet : IDisposable
     /// </summary>
     public unsafe EvredorErrorsDotNet Append(CEvredorFrameDotNet frame)
     {
-        var pframe = (CEvredorFrame*)(void*)frame.NativeFrame;
-        var r1 = Module1.AppendAviFrame(evredorAVIFile, pframe);
+        var r1 = Module1.AppendAviFrame(evredorAVIFile, (CEvredorFrame*)frame.NativeFrame);
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }

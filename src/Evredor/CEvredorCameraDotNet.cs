@@ -25,7 +25,7 @@ public class CEvredorCameraDotNet : IDisposable
         {
             // Frees the raw block if the constructor throws, so a failed construction does not
             // leak memory.
-            Module1.delete((void*)memory, 192ul);
+            Module1.delete(memory, 192ul);
             throw;
         }
         evredorCamera = camera;
@@ -38,8 +38,7 @@ public class CEvredorCameraDotNet : IDisposable
     private unsafe void ReleaseNative()
     {
         StopStreamCallback();
-        CEvredorCamera* pthis;
-        pthis = evredorCamera;
+        var pthis = evredorCamera;
         if (pthis is not null)
         {
             Module1.CloseCamera(pthis);
@@ -49,7 +48,7 @@ public class CEvredorCameraDotNet : IDisposable
             if (pthis is not null)
             {
                 Module1.DestructCamera(pthis);
-                Module1.delete((void*)pthis, 192ul);
+                Module1.delete(pthis, 192ul);
                 evredorCamera = null;
             }
         }
@@ -58,7 +57,7 @@ public class CEvredorCameraDotNet : IDisposable
     public static unsafe string GetSDKVersion()
     {
         // Reads a null-terminated native string into a managed copy.
-        return new((sbyte*)Module1.GetSdkVersionString());
+        return new(Module1.GetSdkVersionString());
     }
     /// <summary>
     /// Adds one device information object a device; each owns a copy of its native block.
@@ -72,7 +71,7 @@ public class CEvredorCameraDotNet : IDisposable
             r1 = Module1.ListDevices(list, count, &count);
         for (uint i = 0; r1 == 0 && i < count; i++)
             deviceInfoList.Add(new CGigEVisionDeviceInfoDotNet(list + i));
-        Module1.delete((void*)list);
+        Module1.delete(list);
         return (EvredorErrorsDotNet)r1;
     }
     public unsafe EvredorErrorsDotNet Open(CGigEVisionDeviceInfoDotNet deviceInfo)
@@ -124,22 +123,19 @@ public class CEvredorCameraDotNet : IDisposable
     /// </summary>
     public unsafe EvredorErrorsDotNet AllocateFrameBuffer(CEvredorFrameDotNet frame, CEvredorFrameDotNet.EFRAME_BUFFER_TYPE bufferType)
     {
-        var pframe = (CEvredorFrame*)(void*)frame.NativeFrame;
-        var r1 = Module1.AllocateCameraFrameBuffer(evredorCamera, pframe, (int)bufferType);
+        var r1 = Module1.AllocateCameraFrameBuffer(evredorCamera, (CEvredorFrame*)frame.NativeFrame, (int)bufferType);
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }
     public unsafe EvredorErrorsDotNet QueueFrameBuffer(CEvredorFrameDotNet frame)
     {
-        var pframe = (CEvredorFrame*)(void*)frame.NativeFrame;
-        var r1 = Module1.QueueCameraFrameBuffer(evredorCamera, pframe);
+        var r1 = Module1.QueueCameraFrameBuffer(evredorCamera, (CEvredorFrame*)frame.NativeFrame);
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }
     public unsafe EvredorErrorsDotNet ReleaseFrameBuffer(CEvredorFrameDotNet frame)
     {
-        var pframe = (CEvredorFrame*)(void*)frame.NativeFrame;
-        var r1 = Module1.ReleaseCameraFrameBuffer(evredorCamera, pframe);
+        var r1 = Module1.ReleaseCameraFrameBuffer(evredorCamera, (CEvredorFrame*)frame.NativeFrame);
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }
@@ -148,8 +144,7 @@ public class CEvredorCameraDotNet : IDisposable
     /// </summary>
     public unsafe EvredorErrorsDotNet WaitforFrame(CEvredorFrameDotNet frame, int timeout)
     {
-        var pframe = (CEvredorFrame*)(void*)frame.NativeFrame;
-        var r1 = Module1.WaitCameraFrame(evredorCamera, pframe, timeout);
+        var r1 = Module1.WaitCameraFrame(evredorCamera, (CEvredorFrame*)frame.NativeFrame, timeout);
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }
@@ -204,13 +199,13 @@ public class CEvredorCameraDotNet : IDisposable
     public unsafe string GetGenICamXml()
     {
         // Decodes the returned pointer as ANSI text into a managed string.
-        var r1 = Marshal.PtrToStringAnsi((IntPtr)(void*)Module1.GetCameraGenICamXml(evredorCamera));
+        var r1 = Marshal.PtrToStringAnsi((IntPtr)Module1.GetCameraGenICamXml(evredorCamera));
         global::System.GC.KeepAlive(this);
         return r1;
     }
     public unsafe EvredorErrorsDotNet GetParamAttribute(string name, EvtParamAttributeDotNet attribute)
     {
-        var r1 = Module1.GetCameraParamAttribute(evredorCamera, name, (EvtParamAttribute*)(void*)attribute.DataPtr);
+        var r1 = Module1.GetCameraParamAttribute(evredorCamera, name, (EvtParamAttribute*)attribute.DataPtr);
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }

@@ -20,7 +20,7 @@ public partial class CEvredorFrameDotNet : IDisposable
         }
         catch
         {
-            Module1.delete((void*)memory, 56ul);
+            Module1.delete(memory, 56ul);
             throw;
         }
         evredorFrame = frame;
@@ -32,7 +32,7 @@ public partial class CEvredorFrameDotNet : IDisposable
         if (pthis is not null)
         {
             Module1.DestructFrame(pthis);
-            Module1.delete((void*)pthis, 56ul);
+            Module1.delete(pthis, 56ul);
             evredorFrame = null;
         }
         global::System.GC.KeepAlive(this);
@@ -44,7 +44,7 @@ public partial class CEvredorFrameDotNet : IDisposable
         {
             // The raw address is returned without copying, so the pointer stays valid only while
             // this wrapper has not released it.
-            IntPtr framePtr = new((void*)evredorFrame);
+            IntPtr framePtr = new(evredorFrame);
             // Keeps this wrapper reachable until the address has been read, so finalization cannot
             // run while the pointer is taken.
             global::System.GC.KeepAlive(this);
@@ -56,7 +56,7 @@ public partial class CEvredorFrameDotNet : IDisposable
     /// Converts frameSrc into this frame; the result comes back as an SDK error code rather than an
     /// exception.
     /// </summary>
-    public unsafe EvredorErrorsDotNet Convert(CEvredorFrameDotNet frameSrc, CEvredorFrameDotNet.EPIX_CONVERT_COLOR convertColor, CEvredorFrameDotNet.EPIX_CONVERT_BIT_DEPTH convertBitDepth, CEvredorFrameDotNet.EPIX_CONVERT_ALIGNMENT align, IntPtr linesReorderHandle)
+    public unsafe EvredorErrorsDotNet Convert(CEvredorFrameDotNet frameSrc, EPIX_CONVERT_COLOR convertColor, EPIX_CONVERT_BIT_DEPTH convertBitDepth, EPIX_CONVERT_ALIGNMENT align, IntPtr linesReorderHandle)
     {
         // The source frame is passed through its base type, which is the form the native converter
         // takes.

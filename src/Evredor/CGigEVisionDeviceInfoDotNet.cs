@@ -50,7 +50,7 @@ public class CGigEVisionDeviceInfoDotNet : IDisposable
     private unsafe void ReleaseNative()
     {
         // Frees the native block; it is null unless the device came from ListDevices.
-        Module1.delete((void*)deviceInfoNative);
+        Module1.delete(deviceInfoNative);
         deviceInfoNative = null;
         global::System.GC.KeepAlive(this);
     }
@@ -80,8 +80,7 @@ public class CGigEVisionDeviceInfoDotNet : IDisposable
         {
             // Bit 1 of ipConfigCurrent is the DHCP flag. For example, current 0b10 gives true and
             // 0b01 gives false.
-            var dhcpBit = (byte)((ipConfigCurrent >> 1) & 1) != 0;
-            return dhcpBit;
+            return ((ipConfigCurrent >> 1) & 1) != 0;
         }
     }
     public string CurrentIp => currentIp;

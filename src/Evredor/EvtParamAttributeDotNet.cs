@@ -14,7 +14,7 @@ public class EvtParamAttributeDotNet : IDisposable
     private unsafe void ReleaseNative()
     {
         // Frees the block with the unsized delete.
-        Module1.delete((void*)evtParamAttribute);
+        Module1.delete(evtParamAttribute);
         evtParamAttribute = null;
         global::System.GC.KeepAlive(this);
     }
@@ -27,7 +27,7 @@ public class EvtParamAttributeDotNet : IDisposable
     {
         get
         {
-            var dataPtr = (IntPtr)(void*)evtParamAttribute;
+            var dataPtr = (IntPtr)evtParamAttribute;
             global::System.GC.KeepAlive(this);
             return dataPtr;
         }
