@@ -8,19 +8,19 @@ public class CEvredorAVIFileDotNet : IDisposable
     /// </summary>
     public unsafe CEvredorAVIFileDotNet()
     {
-        var memory = (CEvredorAVIFile*)Module1.@new(296ul);
+        var memory = (CEvredorAVIFile*)NativeMethods.Alloc(296ul);
         CEvredorAVIFile* aviFile;
         try
         {
             // A null allocation leaves the wrapper holding null, and Open, Append and Close then
             // pass null to native code.
-            aviFile = memory != null ? Module1.ConstructAviFile(memory) : null;
+            aviFile = memory != null ? NativeMethods.ConstructAviFile(memory) : null;
         }
         catch
         {
             // If construction throws, the raw memory is freed here, because no object exists yet
             // to destruct.
-            Module1.delete(memory, 296ul);
+            NativeMethods.Free(memory, 296ul);
             throw;
         }
         evredorAVIFile = aviFile;
@@ -35,8 +35,8 @@ public class CEvredorAVIFileDotNet : IDisposable
         var pthis = evredorAVIFile;
         if (pthis is not null)
         {
-            Module1.DestructAviFile(pthis);
-            Module1.delete(pthis, 296ul);
+            NativeMethods.DestructAviFile(pthis);
+            NativeMethods.Free(pthis, 296ul);
             evredorAVIFile = null;
         }
         global::System.GC.KeepAlive(this);
@@ -52,7 +52,7 @@ public class CEvredorAVIFileDotNet : IDisposable
     }
     public unsafe EvredorErrorsDotNet Open()
     {
-        var r1 = Module1.OpenAviFile(evredorAVIFile);
+        var r1 = NativeMethods.OpenAviFile(evredorAVIFile);
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }
@@ -61,13 +61,13 @@ public class CEvredorAVIFileDotNet : IDisposable
     /// </summary>
     public unsafe EvredorErrorsDotNet Append(CEvredorFrameDotNet frame)
     {
-        var r1 = Module1.AppendAviFrame(evredorAVIFile, (CEvredorFrame*)frame.NativeFrame);
+        var r1 = NativeMethods.AppendAviFrame(evredorAVIFile, (CEvredorFrame*)frame.NativeFrame);
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }
     public unsafe EvredorErrorsDotNet Close()
     {
-        var r1 = Module1.CloseAviFile(evredorAVIFile);
+        var r1 = NativeMethods.CloseAviFile(evredorAVIFile);
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }

@@ -15,17 +15,17 @@ public class CEvredorCameraDotNet : IDisposable
     /// </summary>
     public unsafe CEvredorCameraDotNet()
     {
-        var memory = (CEvredorCamera*)Module1.@new(192ul);
+        var memory = (CEvredorCamera*)NativeMethods.Alloc(192ul);
         CEvredorCamera* camera;
         try
         {
-            camera = memory != null ? Module1.ConstructCamera(memory) : null;
+            camera = memory != null ? NativeMethods.ConstructCamera(memory) : null;
         }
         catch
         {
             // Frees the raw block if the constructor throws, so a failed construction does not
             // leak memory.
-            Module1.delete(memory, 192ul);
+            NativeMethods.Free(memory, 192ul);
             throw;
         }
         evredorCamera = camera;
@@ -41,14 +41,14 @@ public class CEvredorCameraDotNet : IDisposable
         var pthis = evredorCamera;
         if (pthis is not null)
         {
-            Module1.CloseCamera(pthis);
+            NativeMethods.CloseCamera(pthis);
             // The field is read again after CloseCamera before the destructor and the 192-byte
             // free.
             pthis = evredorCamera;
             if (pthis is not null)
             {
-                Module1.DestructCamera(pthis);
-                Module1.delete(pthis, 192ul);
+                NativeMethods.DestructCamera(pthis);
+                NativeMethods.Free(pthis, 192ul);
                 evredorCamera = null;
             }
         }
@@ -57,7 +57,7 @@ public class CEvredorCameraDotNet : IDisposable
     public static unsafe string GetSDKVersion()
     {
         // Reads a null-terminated native string into a managed copy.
-        return new(Module1.GetSdkVersionString());
+        return new(NativeMethods.GetSdkVersionString());
     }
     /// <summary>
     /// Adds one device information object a device; each owns a copy of its native block.
@@ -65,24 +65,24 @@ public class CEvredorCameraDotNet : IDisposable
     public static unsafe EvredorErrorsDotNet ListDevices(List<CGigEVisionDeviceInfoDotNet> deviceInfoList)
     {
         uint count = 0;
-        var r1 = Module1.ListDevices(null, 0u, &count);
-        var list = (GigEVisionDeviceInfo*)Module1.@new(1720ul * count);
+        var r1 = NativeMethods.ListDevices(null, 0u, &count);
+        var list = (GigEVisionDeviceInfo*)NativeMethods.Alloc(1720ul * count);
         if (r1 == 0)
-            r1 = Module1.ListDevices(list, count, &count);
+            r1 = NativeMethods.ListDevices(list, count, &count);
         for (uint i = 0; r1 == 0 && i < count; i++)
             deviceInfoList.Add(new CGigEVisionDeviceInfoDotNet(list + i));
-        Module1.delete(list);
+        NativeMethods.Free(list);
         return (EvredorErrorsDotNet)r1;
     }
     public unsafe EvredorErrorsDotNet Open(CGigEVisionDeviceInfoDotNet deviceInfo)
     {
-        var r1 = Module1.OpenCamera(evredorCamera, deviceInfo.GetDeviceInfoNative());
+        var r1 = NativeMethods.OpenCamera(evredorCamera, deviceInfo.GetDeviceInfoNative());
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }
     public unsafe void Close()
     {
-        Module1.CloseCamera(evredorCamera);
+        NativeMethods.CloseCamera(evredorCamera);
         global::System.GC.KeepAlive(this);
     }
     public void StartStreamCallback(CallbackFrameReceived callback)
@@ -108,13 +108,13 @@ public class CEvredorCameraDotNet : IDisposable
     }
     public unsafe EvredorErrorsDotNet OpenStream()
     {
-        var r1 = Module1.OpenCameraStream(evredorCamera);
+        var r1 = NativeMethods.OpenCameraStream(evredorCamera);
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }
     public unsafe void CloseStream()
     {
-        Module1.CloseCameraStream(evredorCamera);
+        NativeMethods.CloseCameraStream(evredorCamera);
         global::System.GC.KeepAlive(this);
     }
     /// <summary>
@@ -123,19 +123,19 @@ public class CEvredorCameraDotNet : IDisposable
     /// </summary>
     public unsafe EvredorErrorsDotNet AllocateFrameBuffer(CEvredorFrameDotNet frame, CEvredorFrameDotNet.EFRAME_BUFFER_TYPE bufferType)
     {
-        var r1 = Module1.AllocateCameraFrameBuffer(evredorCamera, (CEvredorFrame*)frame.NativeFrame, (int)bufferType);
+        var r1 = NativeMethods.AllocateCameraFrameBuffer(evredorCamera, (CEvredorFrame*)frame.NativeFrame, (int)bufferType);
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }
     public unsafe EvredorErrorsDotNet QueueFrameBuffer(CEvredorFrameDotNet frame)
     {
-        var r1 = Module1.QueueCameraFrameBuffer(evredorCamera, (CEvredorFrame*)frame.NativeFrame);
+        var r1 = NativeMethods.QueueCameraFrameBuffer(evredorCamera, (CEvredorFrame*)frame.NativeFrame);
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }
     public unsafe EvredorErrorsDotNet ReleaseFrameBuffer(CEvredorFrameDotNet frame)
     {
-        var r1 = Module1.ReleaseCameraFrameBuffer(evredorCamera, (CEvredorFrame*)frame.NativeFrame);
+        var r1 = NativeMethods.ReleaseCameraFrameBuffer(evredorCamera, (CEvredorFrame*)frame.NativeFrame);
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }
@@ -144,7 +144,7 @@ public class CEvredorCameraDotNet : IDisposable
     /// </summary>
     public unsafe EvredorErrorsDotNet WaitforFrame(CEvredorFrameDotNet frame, int timeout)
     {
-        var r1 = Module1.WaitCameraFrame(evredorCamera, (CEvredorFrame*)frame.NativeFrame, timeout);
+        var r1 = NativeMethods.WaitCameraFrame(evredorCamera, (CEvredorFrame*)frame.NativeFrame, timeout);
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }
@@ -174,7 +174,7 @@ public class CEvredorCameraDotNet : IDisposable
     {
         get
         {
-            var r1 = Module1.GetDroppedFrameCount(evredorCamera);
+            var r1 = NativeMethods.GetDroppedFrameCount(evredorCamera);
             global::System.GC.KeepAlive(this);
             return r1;
         }
@@ -199,13 +199,13 @@ public class CEvredorCameraDotNet : IDisposable
     public unsafe string GetGenICamXml()
     {
         // Decodes the returned pointer as ANSI text into a managed string.
-        var r1 = Marshal.PtrToStringAnsi((IntPtr)Module1.GetCameraGenICamXml(evredorCamera));
+        var r1 = Marshal.PtrToStringAnsi((IntPtr)NativeMethods.GetCameraGenICamXml(evredorCamera));
         global::System.GC.KeepAlive(this);
         return r1;
     }
     public unsafe EvredorErrorsDotNet GetParamAttribute(string name, EvtParamAttributeDotNet attribute)
     {
-        var r1 = Module1.GetCameraParamAttribute(evredorCamera, name, (EvtParamAttribute*)attribute.DataPtr);
+        var r1 = NativeMethods.GetCameraParamAttribute(evredorCamera, name, (EvtParamAttribute*)attribute.DataPtr);
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }

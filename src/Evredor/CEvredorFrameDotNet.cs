@@ -12,15 +12,15 @@ public partial class CEvredorFrameDotNet : IDisposable
     /// </summary>
     public unsafe CEvredorFrameDotNet()
     {
-        var memory = (CEvredorFrame*)Module1.@new(56ul);
+        var memory = (CEvredorFrame*)NativeMethods.Alloc(56ul);
         CEvredorFrame* frame;
         try
         {
-            frame = memory != null ? Module1.ConstructFrame(memory) : null;
+            frame = memory != null ? NativeMethods.ConstructFrame(memory) : null;
         }
         catch
         {
-            Module1.delete(memory, 56ul);
+            NativeMethods.Free(memory, 56ul);
             throw;
         }
         evredorFrame = frame;
@@ -31,8 +31,8 @@ public partial class CEvredorFrameDotNet : IDisposable
         var pthis = evredorFrame;
         if (pthis is not null)
         {
-            Module1.DestructFrame(pthis);
-            Module1.delete(pthis, 56ul);
+            NativeMethods.DestructFrame(pthis);
+            NativeMethods.Free(pthis, 56ul);
             evredorFrame = null;
         }
         global::System.GC.KeepAlive(this);
@@ -63,7 +63,7 @@ public partial class CEvredorFrameDotNet : IDisposable
         var pframeSrc = (CEvredorFrameBase*)frameSrc.evredorFrame;
         // The enum values go to native code as plain ints, so their numbers must stay equal to the
         // SDK constants.
-        var r1 = Module1.ConvertFrame(evredorFrame, pframeSrc, (int)convertColor, (int)convertBitDepth, (int)align, linesReorderHandle.ToPointer());
+        var r1 = NativeMethods.ConvertFrame(evredorFrame, pframeSrc, (int)convertColor, (int)convertBitDepth, (int)align, linesReorderHandle.ToPointer());
         global::System.GC.KeepAlive(this);
         return (EvredorErrorsDotNet)r1;
     }

@@ -26,7 +26,7 @@ public class CGigEVisionDeviceInfoDotNet : IDisposable
     /// </summary>
     internal unsafe CGigEVisionDeviceInfoDotNet(GigEVisionDeviceInfo* source)
     {
-        deviceInfoNative = (GigEVisionDeviceInfo*)Module1.@new(1720ul);
+        deviceInfoNative = (GigEVisionDeviceInfo*)NativeMethods.Alloc(1720ul);
         *deviceInfoNative = *source;
         var p = (byte*)deviceInfoNative;
         specVersionMajor = *(ushort*)p;
@@ -50,7 +50,7 @@ public class CGigEVisionDeviceInfoDotNet : IDisposable
     private unsafe void ReleaseNative()
     {
         // Frees the native block; it is null unless the device came from ListDevices.
-        Module1.delete(deviceInfoNative);
+        NativeMethods.Free(deviceInfoNative);
         deviceInfoNative = null;
         global::System.GC.KeepAlive(this);
     }

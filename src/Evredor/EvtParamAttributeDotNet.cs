@@ -8,13 +8,13 @@ public class EvtParamAttributeDotNet : IDisposable
     {
         // Allocates 4 bytes, matching the native struct's Size = 4. The memory is not initialized
         // here.
-        evtParamAttribute = (EvtParamAttribute*)Module1.@new(4ul);
+        evtParamAttribute = (EvtParamAttribute*)NativeMethods.Alloc(4ul);
         global::System.GC.KeepAlive(this);
     }
     private unsafe void ReleaseNative()
     {
-        // Frees the block with the unsized delete.
-        Module1.delete(evtParamAttribute);
+        // Frees the block with the unsized Free.
+        NativeMethods.Free(evtParamAttribute);
         evtParamAttribute = null;
         global::System.GC.KeepAlive(this);
     }

@@ -3,12 +3,12 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// Native memory, and one entry point of the camera SDK (libEvredorCamera) for every other step.
 /// </summary>
-internal static unsafe class Module1
+internal static unsafe class NativeMethods
 {
     private const string Sdk = "EvredorCamera";
-    public static void* @new(ulong size) => NativeMemory.Alloc((nuint)size);
-    public static void delete(void* memory, ulong size) => NativeMemory.Free(memory);
-    public static void delete(void* memory) => NativeMemory.Free(memory);
+    public static void* Alloc(ulong size) => NativeMemory.Alloc((nuint)size);
+    public static void Free(void* memory, ulong size) => NativeMemory.Free(memory);
+    public static void Free(void* memory) => NativeMemory.Free(memory);
 
     [DllImport(Sdk)] public static extern sbyte* GetSdkVersionString();
     [DllImport(Sdk)] public static extern int ListDevices(GigEVisionDeviceInfo* list, uint capacity, uint* count);
