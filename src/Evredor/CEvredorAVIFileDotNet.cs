@@ -32,11 +32,11 @@ public class CEvredorAVIFileDotNet : IDisposable
     /// </summary>
     private unsafe void ReleaseNative()
     {
-        var pthis = evredorAVIFile;
-        if (pthis is not null)
+        var aviFile = evredorAVIFile;
+        if (aviFile is not null)
         {
-            NativeMethods.DestructAviFile(pthis);
-            NativeMethods.Free(pthis, 296ul);
+            NativeMethods.DestructAviFile(aviFile);
+            NativeMethods.Free(aviFile, 296ul);
             evredorAVIFile = null;
         }
         global::System.GC.KeepAlive(this);
@@ -52,24 +52,24 @@ public class CEvredorAVIFileDotNet : IDisposable
     }
     public unsafe EvredorErrorsDotNet Open()
     {
-        var r1 = NativeMethods.OpenAviFile(evredorAVIFile);
+        var result = NativeMethods.OpenAviFile(evredorAVIFile);
         global::System.GC.KeepAlive(this);
-        return (EvredorErrorsDotNet)r1;
+        return (EvredorErrorsDotNet)result;
     }
     /// <summary>
     /// Takes the frame's native pointer, so the frame must stay undisposed for the whole call.
     /// </summary>
     public unsafe EvredorErrorsDotNet Append(CEvredorFrameDotNet frame)
     {
-        var r1 = NativeMethods.AppendAviFrame(evredorAVIFile, (CEvredorFrame*)frame.NativeFrame);
+        var result = NativeMethods.AppendAviFrame(evredorAVIFile, (CEvredorFrame*)frame.NativeFrame);
         global::System.GC.KeepAlive(this);
-        return (EvredorErrorsDotNet)r1;
+        return (EvredorErrorsDotNet)result;
     }
     public unsafe EvredorErrorsDotNet Close()
     {
-        var r1 = NativeMethods.CloseAviFile(evredorAVIFile);
+        var result = NativeMethods.CloseAviFile(evredorAVIFile);
         global::System.GC.KeepAlive(this);
-        return (EvredorErrorsDotNet)r1;
+        return (EvredorErrorsDotNet)result;
     }
     protected virtual void Dispose(bool disposing)
     {

@@ -38,17 +38,17 @@ public class CEvredorCameraDotNet : IDisposable
     private unsafe void ReleaseNative()
     {
         StopStreamCallback();
-        var pthis = evredorCamera;
-        if (pthis is not null)
+        var camera = evredorCamera;
+        if (camera is not null)
         {
-            NativeMethods.CloseCamera(pthis);
+            NativeMethods.CloseCamera(camera);
             // The field is read again after CloseCamera before the destructor and the 192-byte
             // free.
-            pthis = evredorCamera;
-            if (pthis is not null)
+            camera = evredorCamera;
+            if (camera is not null)
             {
-                NativeMethods.DestructCamera(pthis);
-                NativeMethods.Free(pthis, 192ul);
+                NativeMethods.DestructCamera(camera);
+                NativeMethods.Free(camera, 192ul);
                 evredorCamera = null;
             }
         }
@@ -65,20 +65,20 @@ public class CEvredorCameraDotNet : IDisposable
     public static unsafe EvredorErrorsDotNet ListDevices(List<CGigEVisionDeviceInfoDotNet> deviceInfoList)
     {
         uint count = 0;
-        var r1 = NativeMethods.ListDevices(null, 0u, &count);
+        var result = NativeMethods.ListDevices(null, 0u, &count);
         var list = (GigEVisionDeviceInfo*)NativeMethods.Alloc(1720ul * count);
-        if (r1 == 0)
-            r1 = NativeMethods.ListDevices(list, count, &count);
-        for (uint i = 0; r1 == 0 && i < count; i++)
+        if (result == 0)
+            result = NativeMethods.ListDevices(list, count, &count);
+        for (uint i = 0; result == 0 && i < count; i++)
             deviceInfoList.Add(new CGigEVisionDeviceInfoDotNet(list + i));
         NativeMethods.Free(list);
-        return (EvredorErrorsDotNet)r1;
+        return (EvredorErrorsDotNet)result;
     }
     public unsafe EvredorErrorsDotNet Open(CGigEVisionDeviceInfoDotNet deviceInfo)
     {
-        var r1 = NativeMethods.OpenCamera(evredorCamera, deviceInfo.GetDeviceInfoNative());
+        var result = NativeMethods.OpenCamera(evredorCamera, deviceInfo.GetDeviceInfoNative());
         global::System.GC.KeepAlive(this);
-        return (EvredorErrorsDotNet)r1;
+        return (EvredorErrorsDotNet)result;
     }
     public unsafe void Close()
     {
@@ -108,9 +108,9 @@ public class CEvredorCameraDotNet : IDisposable
     }
     public unsafe EvredorErrorsDotNet OpenStream()
     {
-        var r1 = NativeMethods.OpenCameraStream(evredorCamera);
+        var result = NativeMethods.OpenCameraStream(evredorCamera);
         global::System.GC.KeepAlive(this);
-        return (EvredorErrorsDotNet)r1;
+        return (EvredorErrorsDotNet)result;
     }
     public unsafe void CloseStream()
     {
@@ -123,30 +123,30 @@ public class CEvredorCameraDotNet : IDisposable
     /// </summary>
     public unsafe EvredorErrorsDotNet AllocateFrameBuffer(CEvredorFrameDotNet frame, CEvredorFrameDotNet.EFRAME_BUFFER_TYPE bufferType)
     {
-        var r1 = NativeMethods.AllocateCameraFrameBuffer(evredorCamera, (CEvredorFrame*)frame.NativeFrame, (int)bufferType);
+        var result = NativeMethods.AllocateCameraFrameBuffer(evredorCamera, (CEvredorFrame*)frame.NativeFrame, (int)bufferType);
         global::System.GC.KeepAlive(this);
-        return (EvredorErrorsDotNet)r1;
+        return (EvredorErrorsDotNet)result;
     }
     public unsafe EvredorErrorsDotNet QueueFrameBuffer(CEvredorFrameDotNet frame)
     {
-        var r1 = NativeMethods.QueueCameraFrameBuffer(evredorCamera, (CEvredorFrame*)frame.NativeFrame);
+        var result = NativeMethods.QueueCameraFrameBuffer(evredorCamera, (CEvredorFrame*)frame.NativeFrame);
         global::System.GC.KeepAlive(this);
-        return (EvredorErrorsDotNet)r1;
+        return (EvredorErrorsDotNet)result;
     }
     public unsafe EvredorErrorsDotNet ReleaseFrameBuffer(CEvredorFrameDotNet frame)
     {
-        var r1 = NativeMethods.ReleaseCameraFrameBuffer(evredorCamera, (CEvredorFrame*)frame.NativeFrame);
+        var result = NativeMethods.ReleaseCameraFrameBuffer(evredorCamera, (CEvredorFrame*)frame.NativeFrame);
         global::System.GC.KeepAlive(this);
-        return (EvredorErrorsDotNet)r1;
+        return (EvredorErrorsDotNet)result;
     }
     /// <summary>
     /// timeout goes straight to the native wait; the result is an SDK error code.
     /// </summary>
     public unsafe EvredorErrorsDotNet WaitforFrame(CEvredorFrameDotNet frame, int timeout)
     {
-        var r1 = NativeMethods.WaitCameraFrame(evredorCamera, (CEvredorFrame*)frame.NativeFrame, timeout);
+        var result = NativeMethods.WaitCameraFrame(evredorCamera, (CEvredorFrame*)frame.NativeFrame, timeout);
         global::System.GC.KeepAlive(this);
-        return (EvredorErrorsDotNet)r1;
+        return (EvredorErrorsDotNet)result;
     }
     /// <summary>
     /// The AVI methods forward to the file object; the camera takes no part beyond staying
@@ -154,29 +154,29 @@ public class CEvredorCameraDotNet : IDisposable
     /// </summary>
     public EvredorErrorsDotNet AVIOpen(CEvredorAVIFileDotNet aviFile)
     {
-        var r1 = aviFile.Open();
+        var result = aviFile.Open();
         global::System.GC.KeepAlive(this);
-        return r1;
+        return result;
     }
     public EvredorErrorsDotNet AVIAppend(CEvredorAVIFileDotNet aviFile, CEvredorFrameDotNet frame)
     {
-        var r1 = aviFile.Append(frame);
+        var result = aviFile.Append(frame);
         global::System.GC.KeepAlive(this);
-        return r1;
+        return result;
     }
     public EvredorErrorsDotNet AVIClose(CEvredorAVIFileDotNet aviFile)
     {
-        var r1 = aviFile.Close();
+        var result = aviFile.Close();
         global::System.GC.KeepAlive(this);
-        return r1;
+        return result;
     }
     public unsafe ulong DroppedFrameCount
     {
         get
         {
-            var r1 = NativeMethods.GetDroppedFrameCount(evredorCamera);
+            var result = NativeMethods.GetDroppedFrameCount(evredorCamera);
             global::System.GC.KeepAlive(this);
-            return r1;
+            return result;
         }
     }
     /// <summary>
@@ -199,15 +199,15 @@ public class CEvredorCameraDotNet : IDisposable
     public unsafe string GetGenICamXml()
     {
         // Decodes the returned pointer as ANSI text into a managed string.
-        var r1 = Marshal.PtrToStringAnsi((IntPtr)NativeMethods.GetCameraGenICamXml(evredorCamera));
+        var result = Marshal.PtrToStringAnsi((IntPtr)NativeMethods.GetCameraGenICamXml(evredorCamera));
         global::System.GC.KeepAlive(this);
-        return r1;
+        return result;
     }
     public unsafe EvredorErrorsDotNet GetParamAttribute(string name, EvtParamAttributeDotNet attribute)
     {
-        var r1 = NativeMethods.GetCameraParamAttribute(evredorCamera, name, (EvtParamAttribute*)attribute.DataPtr);
+        var result = NativeMethods.GetCameraParamAttribute(evredorCamera, name, (EvtParamAttribute*)attribute.DataPtr);
         global::System.GC.KeepAlive(this);
-        return (EvredorErrorsDotNet)r1;
+        return (EvredorErrorsDotNet)result;
     }
     protected virtual void Dispose(bool disposing)
     {

@@ -28,11 +28,11 @@ public partial class CEvredorFrameDotNet : IDisposable
     }
     private unsafe void ReleaseNative()
     {
-        var pthis = evredorFrame;
-        if (pthis is not null)
+        var frame = evredorFrame;
+        if (frame is not null)
         {
-            NativeMethods.DestructFrame(pthis);
-            NativeMethods.Free(pthis, 56ul);
+            NativeMethods.DestructFrame(frame);
+            NativeMethods.Free(frame, 56ul);
             evredorFrame = null;
         }
         global::System.GC.KeepAlive(this);
@@ -63,9 +63,9 @@ public partial class CEvredorFrameDotNet : IDisposable
         var pframeSrc = (CEvredorFrameBase*)frameSrc.evredorFrame;
         // The enum values go to native code as plain ints, so their numbers must stay equal to the
         // SDK constants.
-        var r1 = NativeMethods.ConvertFrame(evredorFrame, pframeSrc, (int)convertColor, (int)convertBitDepth, (int)align, linesReorderHandle.ToPointer());
+        var result = NativeMethods.ConvertFrame(evredorFrame, pframeSrc, (int)convertColor, (int)convertBitDepth, (int)align, linesReorderHandle.ToPointer());
         global::System.GC.KeepAlive(this);
-        return (EvredorErrorsDotNet)r1;
+        return (EvredorErrorsDotNet)result;
     }
     /// <summary>
     /// Native memory is released only on an explicit Dispose; no finalizer path frees it.
