@@ -60,7 +60,7 @@ public class CEvredorCameraDotNet : IDisposable
         return new(NativeMethods.GetSdkVersionString());
     }
     /// <summary>
-    /// Adds one device information object a device; each owns a copy of its native block.
+    /// Adds one device information object per device; each owns a copy of its native block.
     /// </summary>
     public static unsafe EvredorErrorsDotNet ListDevices(List<CGigEVisionDeviceInfoDotNet> deviceInfoList)
     {
